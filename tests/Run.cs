@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// One start of the program through Hotkeys.Main, with the stand-ins of stubs/ in this process.
+/// Every start runs on one UI thread for the whole test run, since Mono sends each await
+/// continuation to the first thread that made a control. Disposing ends it through the tray.
+/// </summary>
+sealed class Run : IDisposable
+{
+    public const string On = "●  Подсветка включена", Off = "○  Подсветка выключена";
+    public static readonly LightingService Service = new LightingService();
+    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+    static Run()
+    {
+        Launcher.MapUser32(Path.Combine(Folder, "libuser32.so"));
+        Service.Start(typeof(Hotkeys).Assembly.Location);
+        var thread = new Thread(() => { foreach (Action a in ui.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA); thread.Start();
+    }
+
+    public readonly Task<int> Main; public readonly Hotkeys Form;
+    public Run(LightingSettings settings = null, params string[] args)
+    {
+        WriteSettings(settings ?? new LightingSettings { ScheduleEnabled = false });
+        var main = new TaskCompletionSource<int>(); Main = main.Task;
+        // Mono keeps the name of a mutex never released for the whole process, so the one Main
+        // leaves owned is released on its thread once Main returns.
+        ui.Add(() => { try { main.SetResult(Hotkeys.Main(args)); using (var m = Mutex.OpenExisting("Local\\MsiMysticHotkeys_Tomahawk")) m.ReleaseMutex(); } catch (Exception e) { main.TrySetException(e); } });
+        Until(() => Main.IsCompleted || Application.OpenForms.OfType<Hotkeys>().Any(f => f.IsHandleCreated), "the window");
+        Form = Application.OpenForms.OfType<Hotkeys>().First();
+    }
+
+    public static void WriteSettings(LightingSettings settings) { using (var s = File.Create(Path.Combine(Folder, "settings.xml"))) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
+    public static LightingSettings ReadSettings() { using (var s = File.OpenRead(Path.Combine(Folder, "settings.xml"))) return (LightingSettings)new XmlSerializer(typeof(LightingSettings)).Deserialize(s); }
+    public static void Until(Func<bool> condition, string what, int seconds = 10)
+    {
+        for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(50)) if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited in vain for " + what);
+    }
+
+    public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
+    public void Ui(Action a) => Form.Invoke(a);
+    public T Field<T>(string name) => (T)typeof(Hotkeys).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+    public string Text(string field) => Ui(() => Field<Control>(field).Text);
+    public void Click(string text) => Ui(() => Controls(Form).OfType<Button>().First(b => b.Text == text).PerformClick());
+    public void Menu(string text) => Ui(() => Field<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
+    static IEnumerable<Control> Controls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
+    public void Dispose()
+    {
+        if (!Main.IsCompleted) Menu("Завершить программу");
+        Assert.True(Main.Wait(10000), "Main did not return");
+    }
+}
