@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,7 +21,6 @@ using Xunit;
 /// </summary>
 sealed class Run : IDisposable
 {
-    public const string On = "●  Подсветка включена", Off = "○  Подсветка выключена";
     public static readonly LightingService Service = new LightingService();
     public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
     static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
@@ -32,7 +32,7 @@ sealed class Run : IDisposable
         thread.SetApartmentState(ApartmentState.STA); thread.Start();
     }
 
-    public readonly Task<int> Main; public readonly Hotkeys Form;
+    public readonly Task<int> Main; public Hotkeys Form { get; private set; }
     public Run(LightingSettings settings = null, params string[] args)
     {
         WriteSettings(settings ?? new LightingSettings { ScheduleEnabled = false });
@@ -40,17 +40,25 @@ sealed class Run : IDisposable
         // Mono keeps the name of a mutex never released for the whole process, so the one Main
         // leaves owned is released on its thread once Main returns.
         ui.Add(() => { try { main.SetResult(Hotkeys.Main(args)); using (var m = Mutex.OpenExisting("Local\\MsiMysticHotkeys_Tomahawk")) m.ReleaseMutex(); } catch (Exception e) { main.TrySetException(e); } });
-        Until(() => Main.IsCompleted || Application.OpenForms.OfType<Hotkeys>().Any(f => f.IsHandleCreated), "the window");
-        Form = Application.OpenForms.OfType<Hotkeys>().First();
+        Until(() => (Form = Main.IsCompleted ? null : Window()) != null && (args.Contains("--tray") || Ui(() => Form.Visible)), "the program's window");
     }
 
-    public static void WriteSettings(LightingSettings settings) { using (var s = File.Create(Path.Combine(Folder, "settings.xml"))) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
+    /// <summary>Mono's OpenForms lacks a form never shown, as under --tray, so its window table is read.</summary>
+    static Hotkeys Window()
+    {
+        var windows = (Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        lock (windows) return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Hotkeys>().FirstOrDefault(f => !f.IsDisposed);
+    }
+
+    static void WriteSettings(LightingSettings settings) { using (var s = File.Create(Path.Combine(Folder, "settings.xml"))) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
     public static LightingSettings ReadSettings() { using (var s = File.OpenRead(Path.Combine(Folder, "settings.xml"))) return (LightingSettings)new XmlSerializer(typeof(LightingSettings)).Deserialize(s); }
     public static void Until(Func<bool> condition, string what, int seconds = 10)
     {
         for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(50)) if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited in vain for " + what);
     }
 
+    /// <summary>Waits for the status label and the stand-in's LEDs to show the lighting on or off.</summary>
+    public void Lighting(bool on, string what, int seconds = 10) => Until(() => Text("lightingStatus") == (on ? "●  Подсветка включена" : "○  Подсветка выключена") && Service.Led == on, what, seconds);
     public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
     public void Ui(Action a) => Form.Invoke(a);
     public T Field<T>(string name) => (T)typeof(Hotkeys).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);

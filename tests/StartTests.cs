@@ -8,9 +8,9 @@ public class StartTests
     {
         using (var app = new Run())
         {
-            app.Click("Включить"); Run.Until(() => app.Text("lightingStatus") == Run.On && Run.Service.Led == true, "on");
-            app.Click("Выключить"); Run.Until(() => app.Text("lightingStatus") == Run.Off && Run.Service.Led == false, "off");
-            app.Click("Переключить"); Run.Until(() => app.Text("lightingStatus") == Run.On && Run.Service.Led == true, "toggled on");
+            app.Click("Включить"); app.Lighting(true, "on");
+            app.Click("Переключить"); app.Lighting(false, "toggled off");
+            app.Click("Выключить"); app.Lighting(false, "still off");
         }
     }
 
@@ -19,7 +19,7 @@ public class StartTests
     {
         using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
         {
-            root.DeleteSubKeyTree(Run.Service.Key);
+            root.DeleteSubKey(Run.Service.Key);
             try
             {
                 using (var app = new Run())
