@@ -69,7 +69,8 @@ sealed class Run : IDisposable
 
     public void Dispose()
     {
-        if (!Main.IsCompleted) Menu("Завершить программу");
+        // A lighting command still in flight would outlive this start and meet the next test.
+        if (!Main.IsCompleted) { Until(() => Field<SemaphoreSlim>("commandLock").CurrentCount == 1, "the last command"); Menu("Завершить программу"); }
         Assert.True(Main.Wait(10000), "Main did not return");
     }
 }
