@@ -3,6 +3,7 @@
 // state and printing it, and acknowledges by clearing the value, as the real service does.
 // Mono caches the registry per process and AppDomain, so it must run in the program's own domain.
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -20,21 +21,28 @@ public sealed class LightingService : MarshalByRefObject
         new Thread(Poll) { IsBackground = true, Name = "Lighting service stand-in" }.Start();
     }
 
-    /// <summary>A round with the key absent is skipped, so the program's "key not found" branch stays reachable.</summary>
+    /// <summary>
+    /// A round with the key absent is skipped, so the program's "key not found" branch stays
+    /// reachable; so is one whose key is deleted midway, which Mono reports as an IOException.
+    /// </summary>
     void Poll()
     {
         for (;;)
         {
             Thread.Sleep(75);
-            using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-            using (RegistryKey k = root.OpenSubKey(Key, true))
+            try
             {
-                string value = Convert.ToString(k?.GetValue("GlobalSwitch", ""));
-                if (value != "True" && value != "False") continue;
-                Led = value == "True";
-                Console.WriteLine(Led.Value ? "LED on" : "LED off");
-                k.SetValue("GlobalSwitch", "");
+                using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (RegistryKey k = root.OpenSubKey(Key, true))
+                {
+                    string value = Convert.ToString(k?.GetValue("GlobalSwitch", ""));
+                    if (value != "True" && value != "False") continue;
+                    Led = value == "True";
+                    Console.WriteLine(Led.Value ? "LED on" : "LED off");
+                    k.SetValue("GlobalSwitch", "");
+                }
             }
+            catch (IOException) { }
         }
     }
 }
