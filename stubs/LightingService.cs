@@ -24,6 +24,9 @@ public sealed class LightingService : MarshalByRefObject
     /// <summary>
     /// A round with the key absent is skipped, so the program's "key not found" branch stays
     /// reachable; so is one whose key is deleted midway, which Mono reports as an IOException.
+    /// Mono files open keys of equal name and access as one and forgets it when either closes,
+    /// so the value is read through a read-only key, never equal to the program's writable one
+    /// that waits for the answer, and a writable key is opened only to acknowledge.
     /// </summary>
     void Poll()
     {
@@ -33,13 +36,13 @@ public sealed class LightingService : MarshalByRefObject
             try
             {
                 using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                using (RegistryKey k = root.OpenSubKey(Key, true))
+                using (RegistryKey k = root.OpenSubKey(Key))
                 {
                     string value = Convert.ToString(k?.GetValue("GlobalSwitch", ""));
                     if (value != "True" && value != "False") continue;
                     Led = value == "True";
                     Console.WriteLine(Led.Value ? "LED on" : "LED off");
-                    k.SetValue("GlobalSwitch", "");
+                    using (RegistryKey acknowledge = root.OpenSubKey(Key, true)) acknowledge?.SetValue("GlobalSwitch", "");
                 }
             }
             catch (IOException) { }

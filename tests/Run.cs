@@ -43,11 +43,14 @@ sealed class Run : IDisposable
         Until(() => (Form = Main.IsCompleted ? null : Window()) != null && (args.Contains("--tray") || Ui(() => Form.Visible)), "the program's window");
     }
 
-    /// <summary>Mono's OpenForms lacks a form never shown, as under --tray, so its window table is read.</summary>
+    /// <summary>
+    /// Mono's OpenForms lacks a form never shown, as under --tray, so its window table is read;
+    /// a window enters it before its handle counts as created, and Invoke needs that handle.
+    /// </summary>
     static Hotkeys Window()
     {
         var windows = (Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        lock (windows) return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Hotkeys>().FirstOrDefault(f => !f.IsDisposed);
+        lock (windows) return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Hotkeys>().FirstOrDefault(f => !f.IsDisposed && f.IsHandleCreated);
     }
 
     static void WriteSettings(LightingSettings settings) { using (var s = File.Create(Path.Combine(Folder, "settings.xml"))) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
