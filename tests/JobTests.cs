@@ -111,7 +111,7 @@ public class JobTests
         {
             app.Ui(() => app.Form.Hide());
             Assert.Equal(0, Hotkeys.Main(new string[0]));
-            Run.Until(() => app.Ui(() => app.Form.Visible), "the revealed window", 3);
+            Run.Until(() => app.Form.Visible, "the revealed window", 3);
         }
     }
 

@@ -40,7 +40,8 @@ sealed class Run : IDisposable
         // Mono keeps the name of a mutex never released for the whole process, so the one Main
         // leaves owned is released on its thread once Main returns.
         ui.Add(() => { try { main.SetResult(Hotkeys.Main(args)); using (var m = Mutex.OpenExisting("Local\\MsiMysticHotkeys_Tomahawk")) m.ReleaseMutex(); } catch (Exception e) { main.TrySetException(e); } });
-        Until(() => (Form = Main.IsCompleted ? null : Window()) != null && (args.Contains("--tray") || Ui(() => Form.Visible)), "the program's window");
+        // Visible is read here without Invoke: showing the window recreates its handle.
+        Until(() => (Form = Main.IsCompleted ? null : Window()) != null && (args.Contains("--tray") || Form.Visible), "the program's window");
     }
 
     /// <summary>
@@ -62,8 +63,9 @@ sealed class Run : IDisposable
 
     /// <summary>Waits for the status label and the stand-in's LEDs to show the lighting on or off.</summary>
     public void Lighting(bool on, string what, int seconds = 10) => Until(() => Text("lightingStatus") == (on ? "●  Подсветка включена" : "○  Подсветка выключена") && Service.Led == on, what, seconds);
-    public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
-    public void Ui(Action a) => Form.Invoke(a);
+    /// <summary>Runs f on the window's thread. Mono drops a call posted to a handle that is being recreated, so the wait is bounded.</summary>
+    public T Ui<T>(Func<T> f) { IAsyncResult r = Form.BeginInvoke(f); if (!r.AsyncWaitHandle.WaitOne(10000)) throw new TimeoutException("The window's thread did not answer"); return (T)Form.EndInvoke(r); }
+    public void Ui(Action a) => Ui(() => { a(); return true; });
     public T Field<T>(string name) => (T)typeof(Hotkeys).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     public string Text(string field) => Ui(() => Field<Control>(field).Text);
     public void Click(string text) => Ui(() => Controls(Form).OfType<Button>().First(b => b.Text == text).PerformClick());
