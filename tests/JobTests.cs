@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -31,7 +30,7 @@ public class JobTests
     {
         using (var app = new Run())
         {
-            Action<int> press = id => app.Ui(() => { var m = Message.Create(app.Form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero); typeof(Hotkeys).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Form, new object[] { m }); });
+            Action<int> press = id => app.Ui(() => app.Call("WndProc", Message.Create(app.Form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)));
             app.Click("Запустить");
             press(1); app.Lighting(false, "toggled off");
             press(2); app.Lighting(true, "on");
@@ -54,11 +53,11 @@ public class JobTests
             DateTime next = DateTime.Today.AddMinutes(now + 120);
             Assert.Equal("Каждый день · " + DateTime.Today.AddMinutes(off).ToString("HH:mm") + " — " + DateTime.Today.AddMinutes(on).ToString("HH:mm") + " без подсветки\nБлижайшее: выключение " + (next.Date == DateTime.Today ? "сегодня" : "завтра") + " в " + next.ToString("HH:mm"), app.Text("scheduleStatus"));
 
-            string before = File.ReadAllText(Path.Combine(Run.Folder, "settings.xml"));
+            string before = File.ReadAllText(Run.SettingsFile);
             app.Ui(() => app.Field<DateTimePicker>("onTime").Value = DateTime.Today.AddMinutes(off));
             app.Click("Сохранить");
             Assert.Equal("Начало и конец ночного периода должны отличаться.", app.Text("message"));
-            Assert.Equal(before, File.ReadAllText(Path.Combine(Run.Folder, "settings.xml")));
+            Assert.Equal(before, File.ReadAllText(Run.SettingsFile));
         }
     }
 
@@ -86,7 +85,7 @@ public class JobTests
             Assert.Equal("Таймер не запущен", app.Text("countdown")); Assert.Equal("Таймер отменён. Подсветка не изменена.", app.Text("message"));
             Thread.Sleep(300); app.Lighting(true, "the LEDs as they were", 0);
 
-            app.Ui(() => typeof(Hotkeys).GetMethod("StartCountdown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Form, new object[] { TimeSpan.FromSeconds(1) }));
+            app.Ui(() => app.Call("StartCountdown", TimeSpan.FromSeconds(1)));
             app.Lighting(false, "the timer's switch-off", 5);
         }
     }

@@ -22,7 +22,7 @@ using Xunit;
 sealed class Run : IDisposable
 {
     public static readonly LightingService Service = new LightingService();
-    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory, SettingsFile = Path.Combine(Folder, "settings.xml");
     static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
     static Run()
     {
@@ -54,8 +54,8 @@ sealed class Run : IDisposable
         lock (windows) return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Hotkeys>().FirstOrDefault(f => !f.IsDisposed && f.IsHandleCreated);
     }
 
-    static void WriteSettings(LightingSettings settings) { using (var s = File.Create(Path.Combine(Folder, "settings.xml"))) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
-    public static LightingSettings ReadSettings() { using (var s = File.OpenRead(Path.Combine(Folder, "settings.xml"))) return (LightingSettings)new XmlSerializer(typeof(LightingSettings)).Deserialize(s); }
+    static void WriteSettings(LightingSettings settings) { using (var s = File.Create(SettingsFile)) new XmlSerializer(typeof(LightingSettings)).Serialize(s, settings); }
+    public static LightingSettings ReadSettings() { using (var s = File.OpenRead(SettingsFile)) return (LightingSettings)new XmlSerializer(typeof(LightingSettings)).Deserialize(s); }
     public static void Until(Func<bool> condition, string what, int seconds = 10)
     {
         for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(50)) if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited in vain for " + what);
@@ -67,6 +67,7 @@ sealed class Run : IDisposable
     public T Ui<T>(Func<T> f) { IAsyncResult r = Form.BeginInvoke(f); if (!r.AsyncWaitHandle.WaitOne(10000)) throw new TimeoutException("The window's thread did not answer"); return (T)Form.EndInvoke(r); }
     public void Ui(Action a) => Ui(() => { a(); return true; });
     public T Field<T>(string name) => (T)typeof(Hotkeys).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+    public object Call(string method, params object[] args) => typeof(Hotkeys).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, args);
     public string Text(string field) => Ui(() => Field<Control>(field).Text);
     public void Click(string text) => Ui(() => Controls(Form).OfType<Button>().First(b => b.Text == text).PerformClick());
     public void Menu(string text) => Ui(() => Field<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
