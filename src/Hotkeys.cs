@@ -160,9 +160,9 @@ internal sealed class Hotkeys : Form {
     async Task Tick(){ if(exiting||IsDisposed)return; if(showEvent.WaitOne(0))Reveal(); UpdateScheduleText(); UpdateCountdown(); if(deadline.HasValue && DateTimeOffset.UtcNow>=deadline.Value){ CancelCountdown(false); Log("Timer expired"); bool ok=await ApplyLighting(2, "Таймер отключения", false); if(ok && !Visible) tray.ShowBalloonTip(4000,"Mystic Light","Подсветка выключена по таймеру.",ToolTipIcon.Info); }
         // The lighting is set only when the night/day state differs from the last applied one. A
         // manual change between boundaries therefore stands until the next boundary. A null
-        // lastNight, at start or after saving, forces one apply. scheduleBusy keeps overlapping
-        // ticks from starting a second schedule command.
-        if(settings.ScheduleEnabled && !scheduleBusy){ bool off=NightSchedule.IsOff(DateTime.Now, settings.OffMinute, settings.OnMinute); if(!lastNight.HasValue || lastNight.Value!=off){ lastNight=off; scheduleBusy=true; try { await ApplyLighting(off?2:1, "Ежедневное расписание", false); } finally{ scheduleBusy=false; } } }
+        // lastNight, at start, after saving or after a failed command, forces one apply. scheduleBusy
+        // keeps overlapping ticks from starting a second schedule command.
+        if(settings.ScheduleEnabled && !scheduleBusy){ bool off=NightSchedule.IsOff(DateTime.Now, settings.OffMinute, settings.OnMinute); if(!lastNight.HasValue || lastNight.Value!=off){ lastNight=off; scheduleBusy=true; try { if(!await ApplyLighting(off?2:1, "Ежедневное расписание", false)) lastNight=null; } finally{ scheduleBusy=false; } } }
     }
     void Reveal(){ if(exiting)return; allowShow=true; ShowInTaskbar=true; WindowState=FormWindowState.Normal; Show(); BringToFront(); Activate(); RefreshStartup(); }
     /// <summary>

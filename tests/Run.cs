@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Serialization;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -60,6 +61,12 @@ sealed class Run : IDisposable
     {
         for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(50)) if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited in vain for " + what);
     }
+
+    /// <summary>
+    /// DeleteSubKey opens the key read-only, like the stand-in: Mono files both as one key and
+    /// throws when the stand-in's closes first, so the deletion is tried again.
+    /// </summary>
+    public static void DeleteLedKey(RegistryKey root) => Until(() => { try { root.DeleteSubKey(Service.Key); return true; } catch (IOException) { return false; } }, "the deleted key");
 
     /// <summary>Waits for the status label and the stand-in's LEDs to show the lighting on or off.</summary>
     public void Lighting(bool on, string what, int seconds = 10) => Until(() => Text("lightingStatus") == (on ? "●  Подсветка включена" : "○  Подсветка выключена") && Service.Led == on, what, seconds);

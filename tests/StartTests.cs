@@ -1,4 +1,3 @@
-using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -20,9 +19,7 @@ public class StartTests
     {
         using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
         {
-            // DeleteSubKey opens the key read-only, like the stand-in: Mono files both as one key and
-            // throws when the stand-in's closes first, so the deletion is tried again.
-            Run.Until(() => { try { root.DeleteSubKey(Run.Service.Key); return true; } catch (IOException) { return false; } }, "the deleted key");
+            Run.DeleteLedKey(root);
             try
             {
                 using (var app = new Run())
