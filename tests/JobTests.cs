@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 
 public class JobTests
@@ -70,19 +69,14 @@ public class JobTests
                 app.Lighting(led, "the schedule", 3);
         // A command that fails, as before the lighting service is up, is tried again. The new key
         // stays open until the answer: Mono forgets an equal open key of the program's when it closes.
-        using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+        Run.WithoutLedKey(root =>
         {
-            Run.DeleteLedKey(root);
-            try
+            using (var app = new Run(new LightingSettings { OffMinute = At(-60), OnMinute = At(60) }))
             {
-                using (var app = new Run(new LightingSettings { OffMinute = At(-60), OnMinute = At(60) }))
-                {
-                    Run.Until(() => app.Text("lightingStatus") == "Состояние не проверено", "the failed command");
-                    using (root.CreateSubKey(Run.Service.Key)) app.Lighting(false, "the schedule tried again", 3);
-                }
+                Run.Until(() => app.Text("lightingStatus") == "Состояние не проверено", "the failed command");
+                using (root.CreateSubKey(Run.Service.Key)) app.Lighting(false, "the schedule tried again", 3);
             }
-            finally { root.CreateSubKey(Run.Service.Key).Dispose(); }
-        }
+        });
     }
 
     [Fact]

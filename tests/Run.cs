@@ -63,10 +63,18 @@ sealed class Run : IDisposable
     }
 
     /// <summary>
-    /// DeleteSubKey opens the key read-only, like the stand-in: Mono files both as one key and
-    /// throws when the stand-in's closes first, so the deletion is tried again.
+    /// Runs body with the program's LedKey deleted, then restores the key. DeleteSubKey opens the
+    /// key read-only, like the stand-in: Mono files both as one key and throws when the stand-in's
+    /// closes first, so the deletion is tried again.
     /// </summary>
-    public static void DeleteLedKey(RegistryKey root) => Until(() => { try { root.DeleteSubKey(Service.Key); return true; } catch (IOException) { return false; } }, "the deleted key");
+    public static void WithoutLedKey(Action<RegistryKey> body)
+    {
+        using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+        {
+            Until(() => { try { root.DeleteSubKey(Service.Key); return true; } catch (IOException) { return false; } }, "the deleted key");
+            try { body(root); } finally { root.CreateSubKey(Service.Key).Dispose(); }
+        }
+    }
 
     /// <summary>Waits for the status label and the stand-in's LEDs to show the lighting on or off.</summary>
     public void Lighting(bool on, string what, int seconds = 10) => Until(() => Text("lightingStatus") == (on ? "●  Подсветка включена" : "○  Подсветка выключена") && Service.Led == on, what, seconds);

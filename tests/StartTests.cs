@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Xunit;
 
 public class StartTests
@@ -17,18 +16,13 @@ public class StartTests
     [Fact]
     public void MissingLedKeyIsReportedAndTheStateStaysUnchecked()
     {
-        using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+        Run.WithoutLedKey(_ =>
         {
-            Run.DeleteLedKey(root);
-            try
+            using (var app = new Run())
             {
-                using (var app = new Run())
-                {
-                    app.Click("Включить"); Run.Until(() => app.Text("lightingStatus") == "Состояние не проверено", "the error");
-                    Assert.StartsWith("Не найдены настройки", app.Text("message"));
-                }
+                app.Click("Включить"); Run.Until(() => app.Text("lightingStatus") == "Состояние не проверено", "the error");
+                Assert.StartsWith("Не найдены настройки", app.Text("message"));
             }
-            finally { root.CreateSubKey(Run.Service.Key).Dispose(); }
-        }
+        });
     }
 }
