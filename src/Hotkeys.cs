@@ -119,12 +119,12 @@ internal sealed class Hotkeys : Form {
     /// Late-bound Task Scheduler COM. The task must already exist; otherwise GetTask throws and
     /// both startup controls are disabled.
     /// </summary>
-    static dynamic StartupTask(){ Type t = Type.GetTypeFromProgID("Schedule.Service"); dynamic service = Activator.CreateInstance(t); service.Connect(); return service.GetFolder("\\").GetTask(TaskName); }
+    static dynamic StartupTask(){ dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")); service.Connect(); return service.GetFolder("\\").GetTask(TaskName); }
     /// <summary>
     /// refreshingStartup stops the checkbox handler from writing the value it is only displaying.
     /// </summary>
-    void RefreshStartup(){ refreshingStartup = true; try { bool enabled = (bool)StartupTask().Enabled; startupMenu.Checked = enabled; startupCheck.Checked = enabled; startupMenu.Enabled = true; startupCheck.Enabled = true; } catch(Exception e){ startupCheck.Enabled = false; startupMenu.Enabled = false; Log("Startup read: " + e.Message); } finally { refreshingStartup = false; } }
-    void SetStartup(bool enabled){ try { dynamic task = StartupTask(); task.Enabled = enabled; RefreshStartup(); Info(enabled ? "Автозагрузка включена." : "Автозагрузка выключена.", false); Log("Autostart=" + enabled); } catch(Exception e){ Info("Не удалось изменить автозагрузку: " + e.Message, true); RefreshStartup(); } }
+    void RefreshStartup(){ refreshingStartup = true; try { bool enabled = StartupTask().Enabled; startupMenu.Checked = enabled; startupCheck.Checked = enabled; startupMenu.Enabled = true; startupCheck.Enabled = true; } catch(Exception e){ startupCheck.Enabled = false; startupMenu.Enabled = false; Log("Startup read: " + e.Message); } finally { refreshingStartup = false; } }
+    void SetStartup(bool enabled){ try { StartupTask().Enabled = enabled; RefreshStartup(); Info(enabled ? "Автозагрузка включена." : "Автозагрузка выключена.", false); Log("Autostart=" + enabled); } catch(Exception e){ Info("Не удалось изменить автозагрузку: " + e.Message, true); RefreshStartup(); } }
     void Info(string text, bool error){ message.Text = text; message.ForeColor = error ? Color.FromArgb(255, 175, 112) : Muted; }
 
     /// <summary>
@@ -157,7 +157,7 @@ internal sealed class Hotkeys : Form {
     /// waiting. The countdown is cleared before awaiting the command, so ticks that fire during the
     /// await do not trigger it again.
     /// </summary>
-    async Task Tick(){ if(exiting||IsDisposed)return; if(showEvent.WaitOne(0))Reveal(); UpdateScheduleText(); UpdateCountdown(); if(deadline.HasValue && DateTimeOffset.UtcNow>=deadline.Value){ CancelCountdown(false); Log("Timer expired"); bool ok=await ApplyLighting(2, "Таймер отключения", false); if(ok && !Visible) tray.ShowBalloonTip(4000,"Mystic Light","Подсветка выключена по таймеру.",ToolTipIcon.Info); }
+    async Task Tick(){ if(exiting||IsDisposed)return; if(showEvent.WaitOne(0))Reveal(); UpdateScheduleText(); UpdateCountdown(); if(deadline.HasValue && DateTimeOffset.UtcNow>=deadline.Value){ CancelCountdown(false); Log("Timer expired"); if(await ApplyLighting(2, "Таймер отключения", false) && !Visible) tray.ShowBalloonTip(4000,"Mystic Light","Подсветка выключена по таймеру.",ToolTipIcon.Info); }
         // The lighting is set only when the night/day state differs from the last applied one. A
         // manual change between boundaries therefore stands until the next boundary. A null
         // lastNight, at start, after saving or after a failed command, forces one apply. scheduleBusy
